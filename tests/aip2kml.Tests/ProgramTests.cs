@@ -37,6 +37,12 @@ namespace aip2kml.Tests
             return Directory.CreateTempSubdirectory("aip2kml").FullName;
         }
 
+        private static void AssertPlacemark(XElement placemark, string styleUrl, string visibility)
+        {
+            Assert.Equal(styleUrl, (string)placemark.Element("styleUrl"));
+            Assert.Equal(visibility, (string)placemark.Element("visibility"));
+        }
+
         private static void AssertPolygon(XElement polygon, string altitudeMode, string coordinates)
         {
             Assert.Equal(altitudeMode, (string)polygon.Element("altitudeMode"));
@@ -59,14 +65,14 @@ namespace aip2kml.Tests
 
             // Floor 0: one polygon extruded from the ceiling, 4500 ft MSL.
             var ctr = placemarks["CTR: SAMPLE CTR"];
-            Assert.Equal(new[] { "#style_ctr", "1" }, new[] { (string)ctr.Element("styleUrl"), (string)ctr.Element("visibility") });
+            AssertPlacemark(ctr, "#style_ctr", "1");
             var polygon = ctr.Element("Polygon")!;
             Assert.Equal("1", (string)polygon.Element("extrude"));
             AssertPolygon(polygon, "absolute", "8.5,47.4,1371 8.6,47.4,1371 8.6,47.5,1371 8.5,47.4,1371 ");
 
             // An id in invisibleIds starts hidden; floor 2500 ft MSL, ceiling FL95.
             var tma = placemarks["C: SAMPLE TMA"];
-            Assert.Equal(new[] { "#style_tma", "0" }, new[] { (string)tma.Element("styleUrl"), (string)tma.Element("visibility") });
+            AssertPlacemark(tma, "#style_tma", "0");
             var polygons = tma.Element("MultiGeometry")!.Elements("Polygon").ToArray();
             Assert.Equal(2, polygons.Length);
             AssertPolygon(polygons[0], "absolute", "8.3,47.3,761 8.8,47.3,761 8.8,47.6,761 8.3,47.3,761 ");
@@ -74,7 +80,7 @@ namespace aip2kml.Tests
 
             // Limits above ground: 1000 ft and 2000 ft GND.
             var restricted = placemarks["RESTRICTED: SAMPLE R1"];
-            Assert.Equal(new[] { "#style_ls", "1" }, new[] { (string)restricted.Element("styleUrl"), (string)restricted.Element("visibility") });
+            AssertPlacemark(restricted, "#style_ls", "1");
             polygons = restricted.Element("MultiGeometry")!.Elements("Polygon").ToArray();
             AssertPolygon(polygons[0], "relativeToGround", "8.7,47.2,304 8.75,47.2,304 8.75,47.25,304 8.7,47.2,304 ");
             AssertPolygon(polygons[1], "relativeToGround", "8.7,47.2,609 8.75,47.2,609 8.75,47.25,609 8.7,47.2,609 ");
