@@ -30,7 +30,7 @@ namespace aip2kml
             var settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.IndentChars = "\t";
-            var writer = XmlWriter.Create(kmlFilePath, settings);
+            using var writer = XmlWriter.Create(kmlFilePath, settings);
             writer.WriteStartDocument();
             writer.WriteStartElement("kml");
             writer.WriteAttributeString("xmlns", "gx", null, "http://www.google.com/kml/ext/2.2");
@@ -233,7 +233,7 @@ namespace aip2kml
             public void ParseFromAip(XmlElement aipAirspace)
             {
                 // Any missing child element or attribute throws on parse, so one incomplete
-                // airspace aborts the whole file and leaves the output unfinished.
+                // airspace aborts the whole file; the output keeps only the airspaces before it.
                 id = int.Parse(aipAirspace["ID"].InnerText);
                 category = aipAirspace.Attributes["CATEGORY"].Value;
                 country = aipAirspace["COUNTRY"].InnerText;
