@@ -130,12 +130,12 @@ namespace aip2kml
 
         private static string getCoordString(AirSpace airspace, bool isUpper)
         {
-            var feet2meters = 3.28084;
+            var feetPerMeter = 3.28084;
             var limit = isUpper ? airspace.upperLimit : airspace.lowerLimit;
             // The limit is divided by the feet-per-metre factor, so it is taken as feet; a flight
             // level is hundreds of feet, e.g. FL95 gives 95 / 3.28084 * 100 = 2895.6, written as
             // 2895.
-            var alt = limit.value / feet2meters;
+            var alt = limit.value / feetPerMeter;
             if (limit.unit == "FL") alt *= 100;
             var altStr = Math.Floor(alt).ToString(CultureInfo.InvariantCulture); // altitude in meters
 
